@@ -101,8 +101,8 @@ namespace NordaVo
                     AllowTrailingCommas = true,
                 };
                 // A file containing only the JSON literal null deserializes to null and is
-                // replaced with defaults.
-                var s = JsonSerializer.Deserialize<AppSettings>(json, opts) ?? new AppSettings();
+                // replaced with defaults, like an unreadable file (catch below).
+                var s = JsonSerializer.Deserialize<AppSettings>(json, opts) ?? throw new JsonException("null");
                 if (s.InstanceId == null) s.InstanceId = Guid.NewGuid().ToString("N");
                 if (s.ZoomByMonitor == null) s.ZoomByMonitor = new Dictionary<string, double>();
                 else

@@ -188,6 +188,7 @@ namespace NordaVo
             // Chrome / états
             StateChanged += (_, __) => { ApplyChromeForState(); ApplyWindowMonitorZoom(); };
             LocationChanged += (_, __) => ApplyWindowMonitorZoom();
+            SourceInitialized += (_, __) => HwndSource.FromHwnd(new WindowInteropHelper(this).Handle).AddHook(WndProc);
 
             // Bouton + custom
             AddTabButton.Header = "＋";
@@ -593,7 +594,8 @@ namespace NordaVo
                     {
                         var saveUrl = e.Uri;
                         e.Handled = true;
-                        await Dispatcher.InvokeAsync(async () => { await AddTab(saveUrl, "Nouveau"); });
+                        var win = OpenWindows.FirstOrDefault(w => w.Tabs == tab.Parent) ?? this;
+                        await Dispatcher.InvokeAsync(async () => { await win.AddTab(saveUrl, "Nouveau"); });
                     };
 
                     wv.CoreWebView2.WebMessageReceived += (_, e) =>
@@ -619,14 +621,15 @@ namespace NordaVo
 
                         if (isOpenSettings)
                         {
+                            var win = OpenWindows.FirstOrDefault(w => w.Tabs == tab.Parent) ?? this;
                             Dispatcher.Invoke(() =>
                             {
-                                if (ShowSettingsDialog())
+                                if (win.ShowSettingsDialog())
                                 {
                                     try { wv.CoreWebView2.PostWebMessageAsString("{\"type\":\"settings-opened\"}"); } catch { }
-                                    if (_settings.IsValid())
+                                    if (win._settings.IsValid())
                                     {
-                                        try { wv.Source = new Uri(_settings.Url); } catch { }
+                                        try { wv.Source = new Uri(win._settings.Url); } catch { }
                                     }
                                 }
                             });
@@ -664,19 +667,20 @@ namespace NordaVo
                     if (!e.Data.GetDataPresent("WpfTabItem")) return;
                     var moved = e.Data.GetData("WpfTabItem") as TabItem ?? tab;
                     var target = tab;
+                    var win = OpenWindows.FirstOrDefault(w => w.Tabs == tab.Parent) ?? this;
                     if (moved == null || target == null || moved == target) return;
-                    if (moved == AddTabButton || target == AddTabButton) return;
+                    if (moved == win.AddTabButton || target == win.AddTabButton) return;
 
-                    int plusIdx = Tabs.Items.IndexOf(AddTabButton);
-                    if (plusIdx < 0) plusIdx = Tabs.Items.Count;
-                    int targetIdx = Tabs.Items.IndexOf(target);
+                    int plusIdx = win.Tabs.Items.IndexOf(win.AddTabButton);
+                    if (plusIdx < 0) plusIdx = win.Tabs.Items.Count;
+                    int targetIdx = win.Tabs.Items.IndexOf(target);
                     if (targetIdx < 0) targetIdx = 0;
                     if (targetIdx >= plusIdx) targetIdx = plusIdx - 1;
 
-                    if (moved.Parent == Tabs && Tabs.Items.IndexOf(moved) < targetIdx)
+                    if (moved.Parent == win.Tabs && win.Tabs.Items.IndexOf(moved) < targetIdx)
                         targetIdx--;
 
-                    AttachTabFromOtherWindow(moved, targetIdx);
+                    win.AttachTabFromOtherWindow(moved, targetIdx);
                     e.Effects = DragDropEffects.Move; e.Handled = true;
                 };
 
@@ -923,6 +927,14 @@ namespace NordaVo
             {
                 try { DragMove(); } catch { } // seulement fenêtre normale
             }
+        }
+
+        // Premier parent visuel de type T (null si aucun)
+        private static T FindAncestor<T>(DependencyObject current) where T : DependencyObject
+        {
+            while (current != null && current is not T)
+                current = VisualTreeHelper.GetParent(current);
+            return current as T;
         }
 
         // ===== Menu système =====
