@@ -101,8 +101,8 @@ namespace NordaVo
                     AllowTrailingCommas = true,
                 };
                 // A file containing only the JSON literal null deserializes to null and is
-                // replaced with defaults, like an unreadable file (catch below).
-                var s = JsonSerializer.Deserialize<AppSettings>(json, opts) ?? throw new JsonException("null");
+                // replaced with defaults.
+                var s = JsonSerializer.Deserialize<AppSettings>(json, opts) ?? new AppSettings();
                 if (s.InstanceId == null) s.InstanceId = Guid.NewGuid().ToString("N");
                 if (s.ZoomByMonitor == null) s.ZoomByMonitor = new Dictionary<string, double>();
                 else
@@ -120,10 +120,11 @@ namespace NordaVo
             }
             catch
             {
-                // Any error while reading or parsing the file replaces every setting with the
-                // defaults and a new id, and that overwrites the file.
+                // Any error while reading or parsing the file gives the defaults and a new id. A
+                // file that exists is left untouched (passing lock, hand-edit typo); the defaults
+                // are written only where no file exists, as on first run.
                 var s = new AppSettings { InstanceId = Guid.NewGuid().ToString("N") };
-                Save(s);
+                if (!File.Exists(FilePath)) Save(s);
                 return s;
             }
         }

@@ -134,7 +134,7 @@ namespace NordaVo
         {
             if (RealTabCount() == 0)
             {
-                Dispatcher.BeginInvoke(new Action(Close), System.Windows.Threading.DispatcherPriority.Background);
+                Dispatcher.BeginInvoke(new Action(() => { if (RealTabCount() == 0) Close(); }), System.Windows.Threading.DispatcherPriority.Background);
             }
         }
 
@@ -148,7 +148,7 @@ namespace NordaVo
 
         public MainWindow(bool createInitialTab)
         {
-            _settings = AppSettings.Load();
+            _settings = OpenWindows.FirstOrDefault()?._settings ?? AppSettings.Load();
 
             // Hydrater le cache mémoire
             s_ZoomByMonitor.Clear();
@@ -235,7 +235,7 @@ namespace NordaVo
             var dlg = new SettingsWindow(_settings) { Owner = this };
             if (dlg.ShowDialog() == true)
             {
-                _settings = dlg.Settings;
+                foreach (var w in OpenWindows) w._settings = dlg.Settings;
                 return true;
             }
             return false;
@@ -323,6 +323,7 @@ namespace NordaVo
 
             var dataObj = new DataObject("WpfTabItem", tab);
             var result = DragDrop.DoDragDrop(tab, dataObj, DragDropEffects.Move);
+            tab.GiveFeedback -= gfh;
 
             if (result == DragDropEffects.None)
             {
@@ -391,7 +392,7 @@ namespace NordaVo
                 srcWin.EnsurePlusIsLast();
                 if (srcWin.RealTabCount() == 0)
                 {
-                    srcWin.Dispatcher.BeginInvoke(new Action(() => srcWin.Close()), System.Windows.Threading.DispatcherPriority.Background);
+                    srcWin.Dispatcher.BeginInvoke(new Action(() => { if (srcWin.RealTabCount() == 0) srcWin.Close(); }), System.Windows.Threading.DispatcherPriority.Background);
                 }
                 else
                 {
@@ -580,7 +581,7 @@ namespace NordaVo
                     {
                         if (Uri.TryCreate(e.RequestUri, UriKind.Absolute, out var u) &&
                             u.Host.Equals(_settings.Host, StringComparison.OrdinalIgnoreCase))
-                            e.Action = CoreWebView2ServerCertificateErrorAction.AlwaysAllow;
+                            e.Action = CoreWebView2ServerCertificateErrorAction.Default;
                         else
                             e.Action = CoreWebView2ServerCertificateErrorAction.Cancel;
                     };

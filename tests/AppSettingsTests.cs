@@ -53,9 +53,9 @@ namespace NordaVo.Tests
         }
 
         [Theory]
-        [InlineData("ceci n'est pas du JSON")]
+        [InlineData("{ \"Host\": \"erp.local\" \"Port\": 8443 }")]
         [InlineData("null")]
-        public void UnreadableFile_GivesDefaultsWithNewId_AndRewritesFile(string content)
+        public void UnreadableFile_GivesDefaultsWithNewId_AndLeavesFileAsItIs(string content)
         {
             WriteFile(content);
 
@@ -64,7 +64,7 @@ namespace NordaVo.Tests
             Assert.Equal("", s.Host);
             Assert.Equal("https", s.Protocol);
             Assert.NotNull(s.InstanceId);
-            Assert.Contains(s.InstanceId, File.ReadAllText(AppSettings.FilePath));
+            Assert.Equal(content, File.ReadAllText(AppSettings.FilePath));
         }
 
         [Fact]
