@@ -164,7 +164,7 @@ namespace NordaVo
             _prewarmHost = new StackPanel { Visibility = Visibility.Collapsed, Width = 0, Height = 0, Focusable = false, IsHitTestVisible = false };
             Root.Children.Add(_prewarmHost);
 
-            Loaded += async (_, __) => { _ = PrewarmPoolAsync(PREWARM_COUNT); };
+            Loaded += (_, __) => { _ = PrewarmPoolAsync(PREWARM_COUNT); };
 
             // Ouvrir les paramètres
             KeyDown += (s, e) =>
@@ -316,7 +316,7 @@ namespace NordaVo
             GiveFeedbackEventHandler? gfh = (s, e) =>
             {
                 e.UseDefaultCursors = false;
-                Mouse.SetCursor((e.Effects & DragDropEffects.Move) != 0 ? Cursors.SizeAll : Cursors.SizeAll);
+                Mouse.SetCursor(Cursors.SizeAll);
                 e.Handled = true;
             };
             tab.GiveFeedback += gfh;
@@ -501,7 +501,7 @@ namespace NordaVo
             {
                 EnsurePlusIsLast();
 
-                // 1) Onglet
+                // Onglet
                 var tab = new TabItem();
                 SetTabHeader(tab, header);
 
@@ -509,7 +509,7 @@ namespace NordaVo
                 Tabs.Items.Insert(pos, tab);
                 Tabs.SelectedItem = tab;
 
-                // 2) réutiliser un WebView si dispo
+                // réutiliser un WebView si dispo
                 bool reused = _wvPool.TryDequeue(out var wv);
                 if (!reused) wv = new WebView2();
 
@@ -522,10 +522,10 @@ namespace NordaVo
 
                 tab.Tag = wv;
 
-                // 3) mettre en conteneur partagé
+                // mettre en conteneur partagé
                 if (!TabContent.Children.Contains(wv)) TabContent.Children.Add(wv);
 
-                // 4) Init
+                // Init
                 if (!reused)
                 {
                     var env = await _sharedEnvTask;
@@ -536,7 +536,7 @@ namespace NordaVo
                     wv.Visibility = Visibility.Visible;
                 }
 
-                // 5) réglages
+                // réglages
                 var settings = wv.CoreWebView2.Settings;
                 settings.AreDefaultContextMenusEnabled = true;
                 settings.AreDevToolsEnabled = false; // F12 désactivé
@@ -570,7 +570,7 @@ namespace NordaVo
                     catch { }
                 };
 
-                // 6) Events (une seule fois)
+                // Events (une seule fois)
                 if (!_wired.Contains(wv))
                 {
                     wv.CoreWebView2InitializationCompleted += (_, e) =>
@@ -640,10 +640,10 @@ namespace NordaVo
                     _wired.Add(wv);
                 }
 
-                // 7) naviguer
+                // naviguer
                 wv.Source = new Uri(url);
 
-                // 8) Drag & drop onglets
+                // Drag & drop onglets
                 tab.AllowDrop = true;
                 tab.PreviewMouseLeftButtonDown += (s, e) => _dragStart = e.GetPosition(null);
                 tab.MouseMove += (s, e) =>
@@ -688,7 +688,7 @@ namespace NordaVo
                 // pré-chauffer 1
                 _ = WarmOneAsync();
 
-                // 9) Visibilité & layout
+                // Visibilité & layout
                 EnsurePlusIsLast();
                 UpdateTabWidths();
 
