@@ -392,7 +392,7 @@ namespace NordaVo
                 srcWin.EnsurePlusIsLast();
                 if (srcWin.RealTabCount() == 0)
                 {
-                    srcWin.Dispatcher.BeginInvoke(new Action(() => { if (srcWin.RealTabCount() == 0) srcWin.Close(); }), System.Windows.Threading.DispatcherPriority.Background);
+                    srcWin.CloseIfEmpty();
                 }
                 else
                 {
